@@ -1,7 +1,7 @@
 using System;
 using DecisionsFramework;
 using DecisionsFramework.Design.Flow;
-using Experimental.System.Messaging;
+using System.Messaging;
 
 namespace Decisions.Messaging.MSMQ
 {
