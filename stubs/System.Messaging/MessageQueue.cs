@@ -1,7 +1,9 @@
 // Stand-in for Windows' Message Queuing client (System.Messaging): the members that the module
 // calls, with the queue work handed on to a RabbitMQ broker on this machine (stubs/start-broker.sh).
 // The queue path is the broker's queue name; queues are durable and messages persistent.
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.Text;
 using System.Threading;
 using RabbitMQ.Client;
 using RabbitMQ.Client.Exceptions;
@@ -148,7 +150,7 @@ namespace System.Messaging
             IBasicProperties properties = channel.CreateBasicProperties();
             properties.Persistent = true;
             if (label != null)
-                properties.Headers = new Collections.Generic.Dictionary<string, object> { { Message.LabelHeader, label } };
+                properties.Headers = new Dictionary<string, object> { { Message.LabelHeader, label } };
             channel.BasicPublish("", path, properties, data);
         }
 
@@ -174,7 +176,7 @@ namespace System.Messaging
             this.formatter = formatter;
             object label = null;
             got.BasicProperties.Headers?.TryGetValue(LabelHeader, out label);
-            Label = label == null ? "" : Text.Encoding.UTF8.GetString((byte[])label);
+            Label = label == null ? "" : Encoding.UTF8.GetString((byte[])label);
         }
 
         public object Body
