@@ -7,6 +7,7 @@ using DecisionsFramework;
 using DecisionsFramework.Data.Messaging;
 using DecisionsFramework.ServiceLayer;
 using DecisionsFramework.ServiceLayer.Services.Accounts;
+using DecisionsFramework.ServiceLayer.Services.ConfigurationStorage.Persistence;
 using DecisionsFramework.ServiceLayer.Services.Folder;
 using DecisionsFramework.ServiceLayer.Utilities;
 using Xunit;
@@ -78,6 +79,14 @@ namespace Decisions.Messaging.MSMQ.Tests
             MSMQMessageQueueImpl started = (MSMQMessageQueueImpl)MessagingService.GetQueueByName(saved.Name);
             Assert.NotSame(saved, started);
             Assert.True(started.IsRunning);
+
+            // As after a restart, the store holds a queue that no save in this process registered:
+            // the first save after the startup unregisters it.
+            string stored = NewPath();
+            SettingsStore.Keep(new MSMQSettings { Queues = new[] { new MSMQMessageQueue(stored) { CreateIfMissing = true } } });
+            new MSMQSettings().Initialize();
+            ModuleSettingsAccessor<MSMQSettings>.SaveSettings(new MSMQSettings());
+            Assert.Null(MessagingService.GetQueueByName(stored));
         }
 
         [Fact]
@@ -115,7 +124,21 @@ namespace Decisions.Messaging.MSMQ.Tests
         [Fact]
         public void GetMessageOnAnEmptyQueueGivesNullAfterItsTimeout()
         {
-            Assert.Null(SaveQueue(false).GetMessage("handler", MessageFetchType.Consume, false));
+            MSMQMessageQueueImpl queue = SaveQueue(false);
+
+            Assert.Null(queue.GetMessage("handler", MessageFetchType.Consume, false));
+            Assert.Null(queue.GetMessage("handler", MessageFetchType.Peek, false));
+        }
+
+        [Fact]
+        public void ATextBodyFailsAndStaysOnATransactionalQueue()
+        {
+            MSMQMessageQueueImpl queue = SaveQueue(true);
+            MSMQSteps.PutMessage(queue.Name, "text");
+
+            Assert.Throws<InvalidCastException>(() => queue.GetMessage("handler", MessageFetchType.Consume, false));
+            Assert.Throws<InvalidCastException>(() => queue.GetMessageBySubscribing(MessageFetchType.Consume));
+            Assert.Equal(1, queue.MessageCount);
         }
 
         [Fact]

@@ -58,19 +58,19 @@ namespace Decisions.Messaging.MSMQ
 
             LOG.Info("Message Received from handler {0}", new object[] { handlerId });
 
-            MessageQueue msgQueue = new MessageQueue(this.QueueDefinition.queuePath);
+            using MessageQueue msgQueue = new MessageQueue(this.QueueDefinition.queuePath);
             // The formatter accepts byte[] and string bodies, but the body is always cast to
             // byte[]. A string body throws InvalidCastException, which the MessageQueueException
             // handler below does not catch.
             msgQueue.Formatter = new XmlMessageFormatter(new Type[] { typeof(byte[]), typeof(string) });
             try
             {
-                // Peek leaves the message in the queue and sets no Id. Without a timeout it waits
-                // until a message arrives.
+                // Peek leaves the message in the queue and sets no Id. Like Receive below, it waits
+                // up to 15 seconds for a message.
                 if (messageFetchType == MessageFetchType.Peek)
                 {
                     rslt = new MessageQueueMessage();
-                    System.Messaging.Message msg = msgQueue.Peek();
+                    System.Messaging.Message msg = msgQueue.Peek(TimeSpan.FromSeconds(15));
                     rslt.Payload = (byte[])msg.Body;
                 }
                 else
@@ -81,12 +81,14 @@ namespace Decisions.Messaging.MSMQ
                         using (MessageQueueTransaction mqt = new MessageQueueTransaction())
                         {
                             mqt.Begin();
-                            System.Messaging.Message msg = msgQueue.Receive(TimeSpan.FromSeconds(15));
-                            mqt.Commit();
+                            System.Messaging.Message msg = msgQueue.Receive(TimeSpan.FromSeconds(15), mqt);
                             rslt.Payload = (byte[])msg.Body;
                             // The label carries the message id; PushMessage writes the id as the
                             // label, so ids round-trip.
                             rslt.Id = msg.Label;
+                            // Committed only once the body is read: a failed cast leaves the
+                            // message in the queue.
+                            mqt.Commit();
                         }
                     }
                     else
@@ -116,11 +118,11 @@ namespace Decisions.Messaging.MSMQ
         {
             get
             {
-                MessageQueue msgQueue = new MessageQueue(this.QueueDefinition.queuePath);
+                using MessageQueue msgQueue = new MessageQueue(this.QueueDefinition.queuePath);
                 int count =0;
                 // Counts by walking every message without removing any, so the cost grows with
                 // queue length. Messages arriving during the walk may or may not be counted.
-                MessageEnumerator mEnum = msgQueue.GetMessageEnumerator2();
+                using MessageEnumerator mEnum = msgQueue.GetMessageEnumerator2();
                 while (mEnum.MoveNext())
                 {
                     count++;
@@ -170,7 +172,7 @@ namespace Decisions.Messaging.MSMQ
 
         public override void PushMessage(string id, byte[] message)
         {
-            MessageQueue msgQueue = new MessageQueue(this.QueueDefinition.queuePath);
+            using MessageQueue msgQueue = new MessageQueue(this.QueueDefinition.queuePath);
             // A transactional queue needs a transaction for each send. Committing right after Send
             // makes the message visible when this returns, and if Send throws the message is never
             // committed.
@@ -287,22 +289,23 @@ namespace Decisions.Messaging.MSMQ
                     System.Messaging.Message msg = queue.Receive(TimeSpan.FromSeconds(30), mqt);
                     if (msg != null)
                     {
-                        // The commit runs before the body is read, so the message has already left
-                        // the queue when the cast to byte[] runs.
-                        mqt.Commit();
+                        // The commit runs after the body is read, so a failed cast to byte[] leaves
+                        // the message in the queue.
                         MessageQueueMessage rslt = new MessageQueueMessage();
                         rslt.Payload = (byte[])msg.Body;
                         rslt.Id = msg.Label;
+                        mqt.Commit();
                         return rslt;
                     }
                 }
                 catch (Exception faa)
                 {
-                    // Any failure, a timeout included, is handled here and aborts the transaction,
-                    // so a received message stays in the queue. The caller's timeout and error
-                    // logging never sees these exceptions.
+                    // Any failure, a timeout included, aborts the transaction, so a received
+                    // message stays in the queue, and goes on to the caller's timeout and error
+                    // logging.
                     LOG.Debug(faa.ToString());
                     mqt.Abort();
+                    throw;
                 }
                 return null;
             }

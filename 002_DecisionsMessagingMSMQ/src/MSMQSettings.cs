@@ -25,8 +25,8 @@ namespace Decisions.Messaging.MSMQ
     {
         private static Log log = new Log("MSMQ Settings");
         /// <summary>
-        /// Paths registered by the last save in this process. This is null until the first save, so
-        /// a startup sync removes nothing.
+        /// Paths registered by the last startup or save in this process. This is null until the
+        /// first of them, so that sync removes nothing.
         /// </summary>
         static string[] oldQueuePathNames = null;
 
@@ -59,6 +59,7 @@ namespace Decisions.Messaging.MSMQ
                 // Reads the stored settings rather than this instance.
                 MSMQSettings settings = ModuleSettingsAccessor<MSMQSettings>.GetSettings();
                 SyncQueues(settings);
+                oldQueuePathNames = settings.GetAllConfiguredPathNames();
 
                 // Handlers are started only after the queues are registered. A failure in either
                 // step is logged and not rethrown.

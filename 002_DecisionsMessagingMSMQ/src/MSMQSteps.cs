@@ -30,6 +30,7 @@ namespace Decisions.Messaging.MSMQ
             try
             {
                 msMsg = MessageQueue.Create(pathQueue);
+                msMsg.Dispose();
             }
             catch (Exception ex)
             {
@@ -53,7 +54,7 @@ namespace Decisions.Messaging.MSMQ
 
         public static void PutMessage(string pathQueue, string message)
         {
-            var msgCollection = new MessageQueue(pathQueue);
+            using var msgCollection = new MessageQueue(pathQueue);
 	            
             try
             {
@@ -70,7 +71,7 @@ namespace Decisions.Messaging.MSMQ
             // The formatter must name System.String so Body deserializes as the text that
             // PutMessage's Send wrote with the default XML formatter; without it, Body cannot be
             // read as a string.
-            var msgCollection = new MessageQueue(pathQueue)
+            using var msgCollection = new MessageQueue(pathQueue)
             {
                 Formatter = new XmlMessageFormatter(new String[] {"System.String,mscorlib"})
             };

@@ -87,12 +87,12 @@ namespace System.Messaging
             }
         }
 
-        /// <summary>Waits until a message is there, and leaves it at the head of the queue.</summary>
-        public Message Peek()
+        /// <summary>Waits up to the timeout for a message, and leaves it at the head of the queue.</summary>
+        public Message Peek(TimeSpan timeout)
         {
             // Closing the channel puts the unacknowledged message back where it was.
             using (IModel channel = Open())
-                return new Message(Await(channel, Timeout.InfiniteTimeSpan, false), Formatter);
+                return new Message(Await(channel, timeout, false) ?? throw TimedOut(), Formatter);
         }
 
         /// <summary>
@@ -103,8 +103,7 @@ namespace System.Messaging
             IModel channel = Open(transaction);
             try
             {
-                BasicGetResult got = Await(channel, timeout, transaction == null)
-                    ?? throw new MessageQueueException(MessageQueueErrorCode.IOTimeout, "Timeout for the requested operation has expired.");
+                BasicGetResult got = Await(channel, timeout, transaction == null) ?? throw TimedOut();
                 if (transaction != null)
                     channel.BasicAck(got.DeliveryTag, false);
                 return new Message(got, Formatter);
@@ -154,11 +153,16 @@ namespace System.Messaging
             channel.BasicPublish("", path, properties, data);
         }
 
+        private static MessageQueueException TimedOut()
+        {
+            return new MessageQueueException(MessageQueueErrorCode.IOTimeout, "Timeout for the requested operation has expired.");
+        }
+
         private BasicGetResult Await(IModel channel, TimeSpan timeout, bool autoAck)
         {
             Stopwatch waited = Stopwatch.StartNew();
             BasicGetResult got;
-            while ((got = channel.BasicGet(path, autoAck)) == null && (timeout < TimeSpan.Zero || waited.Elapsed < timeout))
+            while ((got = channel.BasicGet(path, autoAck)) == null && waited.Elapsed < timeout)
                 Thread.Sleep(50);
             return got;
         }
@@ -217,7 +221,7 @@ namespace System.Messaging
     }
 
     /// <summary>Walks the queue's messages; at the end they are all back in the queue, in order.</summary>
-    public class MessageEnumerator
+    public class MessageEnumerator : IDisposable
     {
         private readonly IModel channel;
         private readonly string path;
@@ -234,6 +238,11 @@ namespace System.Messaging
                 return true;
             channel.Dispose();
             return false;
+        }
+
+        public void Dispose()
+        {
+            channel.Dispose();
         }
     }
 
