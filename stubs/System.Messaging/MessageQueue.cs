@@ -220,7 +220,7 @@ namespace System.Messaging
         }
     }
 
-    /// <summary>Walks the queue's messages; at the end they are all back in the queue, in order.</summary>
+    /// <summary>Walks the queue's messages; at Dispose they are all back in the queue, in order.</summary>
     public class MessageEnumerator : IDisposable
     {
         private readonly IModel channel;
@@ -234,10 +234,7 @@ namespace System.Messaging
 
         public bool MoveNext()
         {
-            if (channel.IsOpen && channel.BasicGet(path, false) != null)
-                return true;
-            channel.Dispose();
-            return false;
+            return channel.BasicGet(path, false) != null;
         }
 
         public void Dispose()
