@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Decisions.Messaging.MSMQ.Tests
 {
-    /// <summary>The module's queue definition and part 001's data contract read each other.</summary>
+    /// <summary>The module's queue definition and the contract assembly's data contract read each other.</summary>
     public class ContractTests
     {
         private static object Convert(object value, System.Type to)
