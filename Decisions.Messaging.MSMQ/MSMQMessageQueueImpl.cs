@@ -298,12 +298,12 @@ namespace Decisions.Messaging.MSMQ
                         return rslt;
                     }
                 }
-                catch (Exception faa)
+                catch (Exception ex)
                 {
                     // Any failure, a timeout included, aborts the transaction, so a received
                     // message stays in the queue, and goes on to the caller's timeout and error
                     // logging.
-                    LOG.Debug(faa.ToString());
+                    LOG.Debug(ex.ToString());
                     mqt.Abort();
                     throw;
                 }

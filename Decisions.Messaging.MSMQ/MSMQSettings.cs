@@ -107,7 +107,7 @@ namespace Decisions.Messaging.MSMQ
             return pathnames.ToArray();
         }
 
-        private static void SyncQueues(MSMQSettings queueInfo)
+        private static void SyncQueues(MSMQSettings settings)
         {
             // Every previously registered queue is removed, even one that is still configured, and
             // then added back below. A failed removal is only logged.
@@ -127,9 +127,9 @@ namespace Decisions.Messaging.MSMQ
                 }
             }
 
-            if (queueInfo.Queues != null)
+            if (settings.Queues != null)
             {
-                foreach (var item in queueInfo.Queues)
+                foreach (var item in settings.Queues)
                 {
                     if (item.CreateIfMissing)
                     {

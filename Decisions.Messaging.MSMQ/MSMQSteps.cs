@@ -26,17 +26,16 @@ namespace Decisions.Messaging.MSMQ
                 throw new ArgumentNullException(nameof(pathQueue));
             }
 
-            MessageQueue msMsg = null;
+            MessageQueue queue = null;
             try
             {
-                msMsg = MessageQueue.Create(pathQueue);
-                msMsg.Dispose();
+                queue = MessageQueue.Create(pathQueue);
+                queue.Dispose();
             }
             catch (Exception ex)
             {
-                // msMsg is always null here, because Create threw before the assignment, so only
-                // the exception is logged.
-                log.LogError(msMsg, ex, "The queue could not be created");
+                // When Create throws, queue is still null, so only the exception is logged.
+                log.LogError(queue, ex, "The queue could not be created");
                 throw;
             }
         }
@@ -54,11 +53,11 @@ namespace Decisions.Messaging.MSMQ
 
         public static void PutMessage(string pathQueue, string message)
         {
-            using var msgCollection = new MessageQueue(pathQueue);
+            using var msgQueue = new MessageQueue(pathQueue);
 	            
             try
             {
-                msgCollection.Send(message);
+                msgQueue.Send(message);
             }
             catch (Exception ex)
             {
@@ -71,7 +70,7 @@ namespace Decisions.Messaging.MSMQ
             // The formatter must name System.String so Body deserializes as the text that
             // PutMessage's Send wrote with the default XML formatter; without it, Body cannot be
             // read as a string.
-            using var msgCollection = new MessageQueue(pathQueue)
+            using var msgQueue = new MessageQueue(pathQueue)
             {
                 Formatter = new XmlMessageFormatter(new String[] {"System.String,mscorlib"})
             };
@@ -82,7 +81,7 @@ namespace Decisions.Messaging.MSMQ
                 // A null timeout means the step waits five minutes, not forever.
                 if (timeOut == null)
                     timeOut = new TimeSpan(0, 5, 0);
-                var message = msgCollection.Receive(timeOut.Value);
+                var message = msgQueue.Receive(timeOut.Value);
                 return message.Body.ToString();
             }
             catch (MessageQueueException mqe)
