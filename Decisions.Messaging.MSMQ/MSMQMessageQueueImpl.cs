@@ -56,7 +56,7 @@ namespace Decisions.Messaging.MSMQ
         {
             MessageQueueMessage rslt = null;
 
-            LOG.Info("Message Received from handler {0}", new object[] { handlerId });
+            LOG.Info("Message Received from handler {0}", handlerId);
 
             using MessageQueue msgQueue = new MessageQueue(this.QueueDefinition.queuePath);
             // The formatter accepts byte[] and string bodies, but the body is always cast to
@@ -106,7 +106,7 @@ namespace Decisions.Messaging.MSMQ
             {
                 // Every MessageQueueException, including a timeout, returns null, so callers must
                 // treat null as "no message".
-                LOG.Info("Timeout or queue error getting next message: {0}", new object[]{ex.ToString()});
+                LOG.Info("Timeout or queue error getting next message: {0}", ex.ToString());
                 //Just ignore the exception and continue polling... blockForMessage is ignored.
                 return null;
             }

@@ -121,7 +121,7 @@ namespace Decisions.Messaging.MSMQ
                     }
                     catch (Exception ex)
                     {
-                        log.Warn("Could not remove existing queue due to error: {0}", new object[] { ex });
+                        log.Warn("Could not remove existing queue due to error: {0}", ex);
                     }
                     
                 }
